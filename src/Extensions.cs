@@ -48,7 +48,7 @@ internal static class Extensions
     }
 
     [Pure]
-    public static T? FromXml<T>(string xml)
+    public static T? FromXml<T>(this string xml)
     {
         var serializer = new XmlSerializer(typeof(T));
 
@@ -58,7 +58,7 @@ internal static class Extensions
     }
 
     [Pure]
-    public static UpdateVersionInfo FromXmlVersion(Cgi.XML.UpdateVersionInfo xmlUvi)
+    public static UpdateVersionInfo FromXmlVersion(this Cgi.XML.UpdateVersionInfo xmlUvi)
         => new(
             NewVersion: Version.Parse(xmlUvi.NewVersion!),
             MsiUrl: xmlUvi.MsiUrl.NotNullOrEmpty(),

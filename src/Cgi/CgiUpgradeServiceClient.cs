@@ -34,6 +34,13 @@ public sealed class CgiUpgradeServiceClient : IUpgradeServiceClient
     private readonly HttpClient _httpClient;
     private readonly string _upgradeServerUrl;
 
+    public CgiUpgradeServiceClient(ILogger<CgiUpgradeServiceClient> logger, HttpClient httpClient, Uri upgradeServerUrl)
+    {
+        _logger = logger;
+        _httpClient = httpClient;
+        _upgradeServerUrl = upgradeServerUrl.AbsoluteUri;
+    }
+
     public async Task<UpdateVersionInfo?> GetUpdateVersionInfoAsync(string appName, string distributionId, CancellationToken cancellationToken = default)
     {
         _logger.LogInformation("Downloading update file list");
@@ -140,7 +147,8 @@ public sealed class CgiUpgradeServiceClient : IUpgradeServiceClient
             response.EnsureSuccessStatusCode();
         }
 
-        progressReport ??= _noProgress;
+        // An interval of 0 turns progress reports off.
+        progressReport = DownloadProgressReportInterval == 0 ? _noProgress : progressReport ?? _noProgress;
         DownloadProgress progress = new(0, response.Content.Headers.ContentLength ?? -1);
 
         using Stream responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
