@@ -299,7 +299,10 @@ public sealed class UpgradeManager
         Process upgradeProcess = CreateUpdateProcess();
         upgradeProcess.Start();
         VerifyUpdateStarted(upgradeProcess);
-        await exitAppAsync.Invoke();
+        if (exitAppAsync is not null)
+        {
+            await exitAppAsync.Invoke();
+        }
     }
 
     private void Exit()

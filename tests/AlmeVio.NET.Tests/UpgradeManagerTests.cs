@@ -81,6 +81,7 @@ public class UpgradeManagerTests(UpgradeServerFixture server)
         UpgradeManager manager = server.Manager("DEFAULT").Build();
         await manager.DownloadMsiFileAsync();
         Process[] started = [];
+        await manager.CloseAndUpdateAppAsync(null);
 
         await manager.CloseAndUpdateAppAsync(() =>
         {
