@@ -70,7 +70,7 @@ public sealed class UpgradeManager
             else
             {
                 _logger.LogCritical("DORTELOR Maintenance 2 executable not found at {DortelorPath} and not found in Windows registry.", exePath);
-                throw new AlmeVioException($"DORTELOR Maintenance 2 executable not found at \"{exePath}\" and not found in Windows registry.", "-2");
+                throw new AlmeVioException($"DORTELOR Maintenance 2 executable not found at \"{exePath}\" and not found in Windows registry.", ErrorCodes.DORTELOR_MAINTENANCE_NOT_FOUND);
             }
         }
         DortelorMaintenanceExePath = exePath;
@@ -150,7 +150,7 @@ public sealed class UpgradeManager
             if (!File.Exists(value))
             {
                 _logger.LogError("DORTELOR Maintenance executable not found at {DortelorPath}", value);
-                throw new AlmeVioException($"DORTELOR Maintenance executable not found at \"{value}\".", "-2");
+                throw new AlmeVioException($"DORTELOR Maintenance executable not found at \"{value}\".", ErrorCodes.DORTELOR_MAINTENANCE_NOT_FOUND);
             }
             _dortelorMaintenanceExePath = value;
         }
@@ -201,7 +201,7 @@ public sealed class UpgradeManager
             bool updateAvailable = await IsUpdateAvailableAsync(cancellationToken);
             if (!updateAvailable)
             {
-                throw new AlmeVioException("No update available to download.", "5");
+                throw new AlmeVioException("No update available to download.", ErrorCodes.NO_UPDATE_AVAILABLE);
             }
         }
 
@@ -327,12 +327,12 @@ public sealed class UpgradeManager
         if (AvailableVersion is null)
         {
             _logger.LogError("No available version to install.");
-            throw new AlmeVioException("No available version to install.", "-1");
+            throw new AlmeVioException("No available version to install.", ErrorCodes.UPDATE_NOT_DOWNLOADED);
         }
         if (DownloadedMsiFile is null)
         {
             _logger.LogError("No downloaded MSI file to install.");
-            throw new AlmeVioException("No downloaded MSI file to install.", "-1");
+            throw new AlmeVioException("No downloaded MSI file to install.", ErrorCodes.UPDATE_NOT_DOWNLOADED);
         }
 
         ProcessStartInfo startInfo = new()
