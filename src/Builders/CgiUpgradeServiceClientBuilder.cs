@@ -83,7 +83,7 @@ public sealed class CgiUpgradeServiceClientBuilder
 		// default.
 		CgiUpgradeServiceClient client = new CgiUpgradeServiceClient(_logger, _httpClient ?? new HttpClient(), _upgradeServerUrl)
 		{
-			BufferSize = _bufferSize > 0 ? _bufferSize : 524288
+			BufferSize = _bufferSize > 0 ? _bufferSize : IUpgradeServiceClient.DEFAULT_BUFFER_SIZE
 		};
 
 		// Always true because the setter rejects negatives; the interval defaults to 500 when
