@@ -4,13 +4,12 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using NotNull = System.Diagnostics.CodeAnalysis.NotNullAttribute;
 
 namespace AlmeVio.NET;
 
 internal static class Extensions
 {
-    public static string NotNullOrEmpty([@NotNull] this string? s, [CallerArgumentExpression(nameof(s))] string expr = "")
+    public static string NotNullOrEmpty([NotNull] this string? s, [CallerArgumentExpression(nameof(s))] string expr = "")
         => string.IsNullOrEmpty(s)
             ? throw new ArgumentException($"{expr} parameter cannot be null or empty")
             : s;
