@@ -37,11 +37,9 @@ public sealed class UpgradeManagerBuilder
 
 	public UpgradeManagerBuilder WithUpgradeServiceClient(Uri upgradeServerUrl)
 	{
-		CgiUpgradeServiceClientBuilder clientBuilder = new CgiUpgradeServiceClientBuilder()
+		_clientBuilder = new CgiUpgradeServiceClientBuilder()
 			.WithUpgradeServerUrl(upgradeServerUrl)
 			.WithHttpClient(new HttpClient());
-
-		_clientBuilder = clientBuilder;
 		return this;
 	}
 
